@@ -39,7 +39,7 @@ finally{if(!IsDisposed)start.Enabled=true;}
 private async Task ScenarioAsync(string name,string[] addresses,string[] blocked,bool expectFailure,bool verifyDownload){
 var row=new ListViewItem(new[]{name,blocked.Length==0?"Yok":string.Join(", ",blocked.Select(a=>ApiPrivacy.Label(a))),"—","—","Çalışıyor...","—"});results.Items.Add(row);row.EnsureVisible();status.Text=name+" deneniyor...";
 await Task.Delay(450,stop.Token);var watch=Stopwatch.StartNew();string selected=null;
-using(var client=new ApiTransport(()=>addresses,a=>selected=ApiPrivacy.Label(a),AppProcess.apiUsername,AppProcess.apiPassword,credentialsFor:AppProcess.CredentialsFor,blockedAddressForTesting:a=>blocked.Contains(a),attemptReported:Attempt)){
+using(var client=new ApiTransport(()=>addresses,a=>selected=ApiPrivacy.Label(a),AppProcess.apiUsername,AppProcess.apiPassword,credentials:AppProcess.CredentialsFor,blocked:a=>blocked.Contains(a),observer:Attempt)){
 try{
  var response=await client.PostAsync(new RestRequest("api.php",Method.Get).AddParameter("process","getsv",true),stop.Token);row.SubItems[2].Text=selected;row.SubItems[3].Text=JArray.Parse(response.Content).Count.ToString();
  if(expectFailure)throw new InvalidOperationException("Tüm API'ler engelliyken beklenmeyen yanıt alındı.");

@@ -1,6 +1,5 @@
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
-using OpenVPNUtils;
 using RestSharp;
 using RestSharp.Authenticators;
 using System;

@@ -1,0 +1,69 @@
+using RestSharp;
+using System;
+using System.IO;
+using System.Linq;
+using System.Reflection;
+using System.Runtime.ExceptionServices;
+using System.Net;
+using System.Threading.Tasks;
+using Xunit;
+
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace OpenVPNManager.Tests
+{
+    internal static class TestSupport
+    {
+        internal const string ServerList = "[{\"sira\":1,\"svname\":\"TR1\",\"ipadr\":\"198.51.100.11\",\"country\":\"TR\",\"pre\":0,\"udp_config\":\"a.ovpn\",\"tcp_config\":\"b.ovpn\",\"game\":1,\"torrent\":0,\"svprivate\":0,\"online\":5,\"fastsv\":1}]";
+
+        internal static Task<RestResponse> Reply(RestRequest request, HttpStatusCode code, string content)
+        {
+            return Task.FromResult(new RestResponse(request) { StatusCode = code, ResponseStatus = ResponseStatus.Completed, Content = content });
+        }
+
+        internal static RestRequest Request(string operation)
+        {
+            return new RestRequest("api.php", Method.Get).AddParameter("process", operation, true);
+        }
+
+        /// <summary>
+        /// A fresh local application data folder and Windows stand-in state, with the stand-in's
+        /// system tools first on PATH, for as long as the returned object lives.
+        /// </summary>
+        internal static IDisposable Windows(string folder, string msiExitCode = null)
+        {
+            string tools = Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "../../../../stubs/WindowsTools/bin/tools"));
+            var saved = new[] { "XDG_DATA_HOME", "IXLELIA_WINDOWS_STATE", "PATH", "IXLELIA_MSIEXEC_EXIT" }.ToDictionary(n => n, Environment.GetEnvironmentVariable);
+            Environment.SetEnvironmentVariable("XDG_DATA_HOME", Path.Combine(folder, "data"));
+            Environment.SetEnvironmentVariable("IXLELIA_WINDOWS_STATE", Path.Combine(folder, "state"));
+            Environment.SetEnvironmentVariable("PATH", tools + Path.PathSeparator + saved["PATH"]);
+            Environment.SetEnvironmentVariable("IXLELIA_MSIEXEC_EXIT", msiExitCode);
+            return new Restore(() => { foreach (var pair in saved) Environment.SetEnvironmentVariable(pair.Key, pair.Value); });
+        }
+
+        private sealed class Restore : IDisposable
+        {
+            private readonly Action action;
+            internal Restore(Action action) { this.action = action; }
+            public void Dispose() { action(); }
+        }
+
+        internal static object Call(object target, string method, params object[] arguments)
+        {
+            try { return target.GetType().GetMethod(method, BindingFlags.NonPublic | BindingFlags.Instance).Invoke(target, arguments); }
+            catch (TargetInvocationException ex) { ExceptionDispatchInfo.Capture(ex.InnerException).Throw(); throw; }
+        }
+
+        internal static T Property<T>(object target, string name)
+        {
+            return (T)target.GetType().GetProperty(name).GetValue(target);
+        }
+
+        internal static string NewFolder()
+        {
+            string folder = Path.Combine(Path.GetTempPath(), "ixlelia-test-" + Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(folder);
+            return folder;
+        }
+    }
+}
