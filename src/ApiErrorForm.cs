@@ -15,7 +15,7 @@ status.Dock=DockStyle.Fill;status.Text="API bağlantısı kurulamadı.";root.Con
 var actions=new FlowLayoutPanel{Dock=DockStyle.Fill,FlowDirection=FlowDirection.LeftToRight,WrapContents=false};networkTest.Text="Ayrıntılı ağ testi";networkTest.Width=170;networkTest.Height=34;networkTest.Click+=async(s,e)=>await NetworkTestAsync();actions.Controls.Add(networkTest);
 var copy=new Button{Text="Metni kopyala",Width=140,Height=34};copy.Click+=(s,e)=>{try{Clipboard.SetText(details.Text);status.Text="Hata metni kopyalandı.";}catch{status.Text="Pano kullanılamadı.";}};actions.Controls.Add(copy);
 if(allowRetry){var retry=new Button{Text="Tekrar dene",Width=130,Height=34,DialogResult=DialogResult.Retry};actions.Controls.Add(retry);}
-var close=new Button{Text="Kapat",Width=110,Height=34,DialogResult=DialogResult.Cancel};actions.Controls.Add(close);CancelButton=close;ActiveControl=close;root.Controls.Add(actions,0,4);Controls.Add(root);
+var close=new Button{Text="Kapat",Width=110,Height=34,DialogResult=DialogResult.Cancel};actions.Controls.Add(close);CancelButton=close;Shown+=(s,e)=>close.Focus();root.Controls.Add(actions,0,4);Controls.Add(root);
 FormClosed+=(s,e)=>stop.Cancel();
 if(runNetworkTest)Shown+=async(s,e)=>await NetworkTestAsync();
 }
