@@ -20,6 +20,8 @@ export PATH="$here/stubs/WindowsTools/bin/tools:$PATH"
 mode=${1:-}; shift || true
 case "$mode" in
 test)
+  # The tests keep the registry and the local application data in a folder of their own.
+  MONO_REGISTRY_PATH=$(mktemp -d); XDG_DATA_HOME=$(mktemp -d); export MONO_REGISTRY_PATH XDG_DATA_HOME
   exec xvfb-run -a dotnet test tests/IxleLia.Tests.csproj --logger "console;verbosity=normal"
   ;;
 start) ;;

@@ -127,6 +127,8 @@ namespace WindowsTools
                     if (!string.IsNullOrEmpty(forced)) { log.Add("IXLELIA_MSIEXEC_EXIT ile sonlandırıldı."); return int.Parse(forced); }
                     string target;
                     if (!properties.TryGetValue("INSTALLDIR", out target)) return 1639;
+                    // An install takes a moment, as a real one does, so that its progress can be seen.
+                    System.Threading.Thread.Sleep(2000);
                     var files = new List<string>();
                     foreach (ZipArchiveEntry entry in archive.Entries.Where(e => e.Name.Length > 0 && e.FullName != "product.ini"))
                     {
@@ -170,6 +172,7 @@ namespace WindowsTools
         private static int Remove(string code, List<string> log)
         {
             string record = Path.Combine(State, "products", code + ".txt");
+            Registry.LocalMachine.DeleteSubKeyTree(UninstallKey + code, false);
             // 1605 (unknown product) counts as a removal for FrmStart, but does not fit an 8-bit
             // Unix exit status, so it is logged and the call ends with 0.
             if (!File.Exists(record)) { log.Add("1605: ürün kurulu değil"); return 0; }
@@ -180,7 +183,6 @@ namespace WindowsTools
                 log.Add("Kaldırıldı: " + line);
             }
             File.Delete(record);
-            Registry.LocalMachine.DeleteSubKeyTree(UninstallKey + code, false);
             return 0;
         }
     }
