@@ -60,7 +60,6 @@ app.MapPost("/api.php", async (HttpContext context) =>
             await context.Response.WriteAsync("[{\"appv\":\"1.0.0\",\"fileurl\":\"https://" + host + "/configs2.zip\",\"changelog\":\"VPN yapılandırmaları\",\"md5\":\"" + md5 + "\"}]");
             break;
         default:
-            context.Response.StatusCode = 400;
             await context.Response.WriteAsync("{\"response\":\"error\",\"message\":\"bilinmeyen işlem\"}");
             break;
     }
