@@ -67,7 +67,7 @@ namespace OpenVPNManager.Tests
         [Fact]
         public void NativeBinaryCheckReadsThePeMachine()
         {
-            string tool = Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "../../../../stubs/WindowsTools/bin/WindowsTools.exe"));
+            string tool = Path.Combine(TestSupport.WindowsToolsFolder, "WindowsTools.exe");
             NativeCpu own = SetupPlatform.Architecture, other = own == NativeCpu.Arm64 ? NativeCpu.X64 : NativeCpu.Arm64;
             Assert.True(SetupPlatform.IsNativeBinary(tool, own));
             Assert.False(SetupPlatform.IsNativeBinary(tool, other));

@@ -26,13 +26,16 @@ namespace OpenVPNManager.Tests
             return new RestRequest("api.php", Method.Get).AddParameter("process", operation, true);
         }
 
+        /// <summary>The build output of the Windows stand-in, stubs/WindowsTools/bin.</summary>
+        internal static readonly string WindowsToolsFolder = Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "../../../../stubs/WindowsTools/bin"));
+
         /// <summary>
         /// A fresh local application data folder and Windows stand-in state, with the stand-in's
         /// system tools first on PATH, for as long as the returned object lives.
         /// </summary>
         internal static IDisposable Windows(string folder, string msiExitCode = null)
         {
-            string tools = Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "../../../../stubs/WindowsTools/bin/tools"));
+            string tools = Path.Combine(WindowsToolsFolder, "tools");
             var saved = new[] { "XDG_DATA_HOME", "IXLELIA_WINDOWS_STATE", "PATH", "IXLELIA_MSIEXEC_EXIT" }.ToDictionary(n => n, Environment.GetEnvironmentVariable);
             Environment.SetEnvironmentVariable("XDG_DATA_HOME", Path.Combine(folder, "data"));
             Environment.SetEnvironmentVariable("IXLELIA_WINDOWS_STATE", Path.Combine(folder, "state"));

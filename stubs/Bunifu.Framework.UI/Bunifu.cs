@@ -26,8 +26,16 @@ namespace Bunifu.Framework.UI
         }
         private void Apply(object sender, EventArgs e)
         {
-            using (GraphicsPath path = Shapes.RoundedRectangle(new Rectangle(Point.Empty, target.Size), ElipseRadius))
+            using (GraphicsPath path = new GraphicsPath())
+            {
+                int d = Math.Max(1, Math.Min(ElipseRadius * 2, Math.Min(target.Width, target.Height)));
+                path.AddArc(0, 0, d, d, 180, 90);
+                path.AddArc(target.Width - d, 0, d, d, 270, 90);
+                path.AddArc(target.Width - d, target.Height - d, d, d, 0, 90);
+                path.AddArc(0, target.Height - d, d, d, 90, 90);
+                path.CloseFigure();
                 target.Region = new Region(path);
+            }
         }
     }
 
@@ -196,21 +204,6 @@ namespace Bunifu.Framework.UI
             Form form = target.FindForm();
             if (form == null) return;
             form.Location = new Point(form.Left + (Horizontal ? e.X - start.X : 0), form.Top + (Vertical ? e.Y - start.Y : 0));
-        }
-    }
-
-    internal static class Shapes
-    {
-        internal static GraphicsPath RoundedRectangle(Rectangle bounds, int radius)
-        {
-            GraphicsPath path = new GraphicsPath();
-            int d = Math.Max(1, Math.Min(radius * 2, Math.Min(bounds.Width, bounds.Height)));
-            path.AddArc(bounds.X, bounds.Y, d, d, 180, 90);
-            path.AddArc(bounds.Right - d, bounds.Y, d, d, 270, 90);
-            path.AddArc(bounds.Right - d, bounds.Bottom - d, d, d, 0, 90);
-            path.AddArc(bounds.X, bounds.Bottom - d, d, d, 90, 90);
-            path.CloseFigure();
-            return path;
         }
     }
 }
