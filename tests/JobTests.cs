@@ -66,6 +66,26 @@ namespace OpenVPNManager.Tests
         }
 
         [Fact]
+        public void AutoRunTestRunsOnceWhenStartIsPressedDuringItsDelay()
+        {
+            int rows = -1;
+            var watch = System.Diagnostics.Stopwatch.StartNew();
+            using (var form = new ApiDiagnosticsForm(true))
+            {
+                var timer = new System.Windows.Forms.Timer { Interval = 200 };
+                timer.Tick += (s, e) =>
+                {
+                    Form error = Application.OpenForms.Cast<Form>().FirstOrDefault(f => f is ApiErrorForm);
+                    if (error != null) { rows = Descendants(form).OfType<ListView>().Single().Items.Count; error.Close(); }
+                    else if (rows >= 0 || watch.Elapsed > TimeSpan.FromMinutes(1)) { timer.Stop(); form.Close(); }
+                };
+                form.Shown += (s, e) => { Descendants(form).OfType<Button>().First(b => b.Text == "Testleri başlat").PerformClick(); timer.Start(); };
+                form.ShowDialog();
+            }
+            Assert.Equal(7, rows);
+        }
+
+        [Fact]
         public void ErrorWindowShowsTheRecordAndReturnsTrueWhenRetryIsChosen()
         {
             var error = new ApiConnectionException("API işlemi tamamlanamadı. Kayıt: abc123def456", "abc123def456", new[] { "https://api1.example/" });
