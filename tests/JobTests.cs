@@ -2,7 +2,6 @@ using RestSharp;
 using System;
 using System.Collections.Generic;
 using System.IO;
-using System.IO.Compression;
 using System.Linq;
 using System.Net;
 using System.Reflection;
@@ -117,12 +116,7 @@ namespace OpenVPNManager.Tests
         public void ConfigurationUpdateCachesTheVerifiedArchiveAndInstallsIt()
         {
             string folder = TestSupport.NewFolder();
-            string temporary = Path.Combine(folder, "download.zip"), cache = Path.Combine(folder, "configs2.zip"), target = Path.Combine(folder, "config");
-            using (var zip = ZipFile.Open(temporary, ZipArchiveMode.Create))
-            {
-                foreach (string name in new[] { "tr1-udp.ovpn", "de1-tcp.ovpn" })
-                    using (var writer = new StreamWriter(zip.CreateEntry(name).Open())) writer.Write("client\nremote " + name + "\n");
-            }
+            string temporary = TestSupport.Archive(folder, "tr1-udp.ovpn|client", "de1-tcp.ovpn|client"), cache = Path.Combine(folder, "configs2.zip"), target = Path.Combine(folder, "config");
             string md5;
             using (var hash = MD5.Create()) md5 = BitConverter.ToString(hash.ComputeHash(File.ReadAllBytes(temporary))).Replace("-", "");
             Assert.Equal(cache, ConfigArchive.CacheVerified(temporary, cache, md5, CancellationToken.None));

@@ -1,7 +1,6 @@
 using RestSharp;
 using System;
 using System.IO;
-using System.IO.Compression;
 using System.Linq;
 using System.Net;
 using System.Net.Sockets;
@@ -43,21 +42,12 @@ namespace OpenVPNManager.Tests
             Assert.False(ApiFailurePolicy.ShouldNotify("getsv"));
         }
 
-        private static string Archive(string folder, params string[] entries)
-        {
-            string path = Path.Combine(folder, Guid.NewGuid().ToString("N") + ".zip");
-            using (var zip = ZipFile.Open(path, ZipArchiveMode.Create))
-                foreach (string entry in entries)
-                    using (var writer = new StreamWriter(zip.CreateEntry(entry.Split('|')[0]).Open())) writer.Write(entry.Split('|').Last());
-            return path;
-        }
-
         [Fact]
         public void ConfigArchivesAreRefusedWhenUnsafeOrWithoutVpnFiles()
         {
             string folder = TestSupport.NewFolder(), target = Path.Combine(folder, "config");
-            Assert.Throws<InvalidDataException>(() => ConfigArchive.Install(Archive(folder, "a.ovpn|a", "../b.ovpn|b"), target, CancellationToken.None));
-            Assert.Throws<InvalidDataException>(() => ConfigArchive.Install(Archive(folder, "readme.txt|x"), target, CancellationToken.None));
+            Assert.Throws<InvalidDataException>(() => ConfigArchive.Install(TestSupport.Archive(folder, "a.ovpn|a", "../b.ovpn|b"), target, CancellationToken.None));
+            Assert.Throws<InvalidDataException>(() => ConfigArchive.Install(TestSupport.Archive(folder, "readme.txt|x"), target, CancellationToken.None));
             Assert.Empty(Directory.GetDirectories(folder));
         }
 
@@ -65,11 +55,11 @@ namespace OpenVPNManager.Tests
         public void ConfigInstallCountsChangesAndRollsBackWhenAFileCannotBePlaced()
         {
             string folder = TestSupport.NewFolder(), target = Path.Combine(folder, "config");
-            ConfigArchive.Install(Archive(folder, "a.ovpn|old", "c.ovpn|same"), target, CancellationToken.None);
-            ConfigInstallResult changed = ConfigArchive.Install(Archive(folder, "a.ovpn|new", "c.ovpn|same"), target, CancellationToken.None);
+            ConfigArchive.Install(TestSupport.Archive(folder, "a.ovpn|old", "c.ovpn|same"), target, CancellationToken.None);
+            ConfigInstallResult changed = ConfigArchive.Install(TestSupport.Archive(folder, "a.ovpn|new", "c.ovpn|same"), target, CancellationToken.None);
             Assert.Equal(new[] { 1, 1 }, new[] { changed.Updated, changed.Unchanged });
             Directory.CreateDirectory(Path.Combine(target, "b.ovpn"));
-            var error = Assert.Throws<ConfigInstallException>(() => ConfigArchive.Install(Archive(folder, "a.ovpn|newer", "b.ovpn|b"), target, CancellationToken.None));
+            var error = Assert.Throws<ConfigInstallException>(() => ConfigArchive.Install(TestSupport.Archive(folder, "a.ovpn|newer", "b.ovpn|b"), target, CancellationToken.None));
             Assert.True(error.PreviousFilesRestored);
             Assert.Equal("b.ovpn", error.FileName);
             Assert.Equal("new", File.ReadAllText(Path.Combine(target, "a.ovpn")));
@@ -79,7 +69,7 @@ namespace OpenVPNManager.Tests
         [Fact]
         public void OnlyAnArchiveWithTheExpectedMd5IsCached()
         {
-            string folder = TestSupport.NewFolder(), temporary = Archive(folder, "a.ovpn|a"), cache = Path.Combine(folder, "configs2.zip");
+            string folder = TestSupport.NewFolder(), temporary = TestSupport.Archive(folder, "a.ovpn|a"), cache = Path.Combine(folder, "configs2.zip");
             Assert.False(ConfigArchive.HasExpectedMd5(cache, "00"));
             Assert.Throws<InvalidDataException>(() => ConfigArchive.CacheVerified(temporary, cache, "0123456789abcdef0123456789abcdef", CancellationToken.None));
             Assert.False(File.Exists(cache));

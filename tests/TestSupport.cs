@@ -1,6 +1,7 @@
 using RestSharp;
 using System;
 using System.IO;
+using System.IO.Compression;
 using System.Linq;
 using System.Reflection;
 using System.Runtime.ExceptionServices;
@@ -60,6 +61,16 @@ namespace OpenVPNManager.Tests
         internal static T Property<T>(object target, string name)
         {
             return (T)target.GetType().GetProperty(name).GetValue(target);
+        }
+
+        /// <summary>A ZIP in folder with one entry per "name|content".</summary>
+        internal static string Archive(string folder, params string[] entries)
+        {
+            string path = Path.Combine(folder, Guid.NewGuid().ToString("N") + ".zip");
+            using (var zip = ZipFile.Open(path, ZipArchiveMode.Create))
+                foreach (string entry in entries)
+                    using (var writer = new StreamWriter(zip.CreateEntry(entry.Split('|')[0]).Open())) writer.Write(entry.Split('|').Last());
+            return path;
         }
 
         internal static string NewFolder()
