@@ -9,7 +9,8 @@ using System.Net;
 using System.Threading.Tasks;
 using Xunit;
 
-[assembly: CollectionBehavior(DisableTestParallelization = true)]
+// One worker thread: Mono posts every form's awaits to the thread that first used Windows Forms.
+[assembly: CollectionBehavior(DisableTestParallelization = true, MaxParallelThreads = 1)]
 
 namespace OpenVPNManager.Tests
 {
