@@ -9,8 +9,12 @@ using System.Net;
 using System.Threading.Tasks;
 using Xunit;
 
-// One worker thread: Mono posts every form's awaits to the thread that first used Windows Forms.
-[assembly: CollectionBehavior(DisableTestParallelization = true, MaxParallelThreads = 1)]
+// Mono posts every form's awaits to the thread that first used Windows Forms, so every test, and every
+// test's await, runs on one worker thread: parallelization on with at most one thread, and the
+// "aggressive" algorithm of xunit.runner.json. Test classes then take turns at their awaits; a test
+// without await runs alone. With parallelization off, or the default algorithm, a test goes on after
+// an await on any thread of the pool.
+[assembly: CollectionBehavior(MaxParallelThreads = 1)]
 
 namespace OpenVPNManager.Tests
 {
