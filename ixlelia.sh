@@ -31,10 +31,11 @@ esac
 dotnet build -nologo -v q src/IxleLia.csproj
 dotnet build -nologo -v q stubs/ApiServer/ApiServer.csproj
 
-# A local CA and a certificate for the three API names, trusted by the system and by Mono.
+# A local CA and a certificate for the three API names, trusted by the system and by Mono. Each
+# checkout's CA has a name of its own: Mono keeps the CAs of earlier checkouts and picks the issuer by name.
 pki="$here/stubs/ApiServer/bin/pki"; mkdir -p "$pki"
 if [ ! -f "$pki/server.pem" ]; then
-  openssl req -x509 -newkey rsa:2048 -nodes -days 3650 -subj "/CN=IxleLia stand-in CA" -keyout "$pki/ca.key" -out "$pki/ca.pem" 2>/dev/null
+  openssl req -x509 -newkey rsa:2048 -nodes -days 3650 -subj "/CN=IxleLia stand-in CA $(openssl rand -hex 4)" -keyout "$pki/ca.key" -out "$pki/ca.pem" 2>/dev/null
   openssl req -newkey rsa:2048 -nodes -subj "/CN=api1.example" -keyout "$pki/server.key" -out "$pki/server.csr" 2>/dev/null
   printf 'subjectAltName=DNS:api1.example,DNS:api2.example,DNS:api3.example\nextendedKeyUsage=serverAuth\n' > "$pki/ext.cnf"
   openssl x509 -req -in "$pki/server.csr" -CA "$pki/ca.pem" -CAkey "$pki/ca.key" -CAcreateserial -days 825 -extfile "$pki/ext.cnf" -out "$pki/server.pem" 2>/dev/null
