@@ -184,7 +184,7 @@ namespace OpenVPNManager
                             // A blocked address on the direct route fails at once with 10051
                             // (network unreachable). IsPreconnectFailure treats that as never
                             // sent, so even a non-read operation may go on to the next address.
-                            if (xrayRoute == null && IsBlocked(address)) throw new SocketException(10051);
+                            if (xrayRoute == null && IsBlocked(address)) throw new SocketException((int)SocketError.NetworkUnreachable);
                             response = xrayRoute == null
                                 ? await sender(address, request, attempt.Token).ConfigureAwait(false)
                                 : await GetClient(address, xrayRoute).ExecutePostAsync(request, attempt.Token).ConfigureAwait(false);
@@ -400,7 +400,7 @@ namespace OpenVPNManager
                 // TLS 1.2 test argument was given.
                 ServicePointManager.SecurityProtocol =
                     processTlsProtocols == SslProtocols.Tls12
-                        ? SecurityProtocolType.Tls12 : (SecurityProtocolType)0;
+                        ? SecurityProtocolType.Tls12 : SecurityProtocolType.SystemDefault;
                 ServicePointManager.DnsRefreshTimeout = ConnectionLeaseMilliseconds;
                 ServicePointManager.CheckCertificateRevocationList = false;
                 // The process-wide callback accepts only certificates with no policy errors.
@@ -619,7 +619,7 @@ namespace OpenVPNManager
                     byte[] bytes;
                     try
                     {
-                        if (proxy == null && IsBlocked(address)) throw new SocketException(10051);
+                        if (proxy == null && IsBlocked(address)) throw new SocketException((int)SocketError.NetworkUnreachable);
                         bytes = await FetchZipAsync(address, proxy, resource, expectedMd5, deadline.Token).ConfigureAwait(false);
                     }
                     catch (Exception ex)

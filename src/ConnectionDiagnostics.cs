@@ -180,7 +180,7 @@ namespace OpenVPNManager
                 catch { sb.AppendLine("Schannel " + protocol + " ayarları okunamadı."); }
             }
             sb.AppendLine("ServicePointManager protokolleri=" + ServicePointManager.SecurityProtocol + "; HTTP istemcisi=" + ApiTransport.TlsModeName);
-            sb.AppendLine("HTTP bağlantı ömrü=" + 60000 + " ms; .NET DNS yenileme aralığı=" + ServicePointManager.DnsRefreshTimeout + " ms (işletim sistemi/proxy DNS önbellekleri ayrıca geçerlidir)");
+            sb.AppendLine("HTTP bağlantı ömrü=" + ApiTransport.ConnectionLeaseMilliseconds + " ms; .NET DNS yenileme aralığı=" + ServicePointManager.DnsRefreshTimeout + " ms (işletim sistemi/proxy DNS önbellekleri ayrıca geçerlidir)");
             lock (Sync)
             {
                 sb.AppendLine("Xray config SHA256=" + xrayConfigHash + " (içerik ve adres gizli)");
