@@ -75,19 +75,19 @@ namespace OpenVPNManager
       }
       catch(Exception ex)
       {
-        foreach(var file2 in installed.AsEnumerable().Reverse())
+        foreach(var installedFile in installed.AsEnumerable().Reverse())
         {
           try
           {
             Retry(()=>
             {
-              if(File.Exists(file2.Destination) && !Hash(file2.Destination).SequenceEqual(file2.Hash)) throw new IOException("Yapılandırma başka bir işlem tarafından değiştirildi.");
-              if(file2.Backup!=null)
+              if(File.Exists(installedFile.Destination) && !Hash(installedFile.Destination).SequenceEqual(installedFile.Hash)) throw new IOException("Yapılandırma başka bir işlem tarafından değiştirildi.");
+              if(installedFile.Backup!=null)
               {
-                if(File.Exists(file2.Destination)) File.Replace(file2.Backup,file2.Destination,null);
-                else File.Move(file2.Backup,file2.Destination);
+                if(File.Exists(installedFile.Destination)) File.Replace(installedFile.Backup,installedFile.Destination,null);
+                else File.Move(installedFile.Backup,installedFile.Destination);
               }
-              else if(File.Exists(file2.Destination)) File.Delete(file2.Destination);
+              else if(File.Exists(installedFile.Destination)) File.Delete(installedFile.Destination);
             },CancellationToken.None);
           }
           catch(Exception) { restored=false; }

@@ -908,15 +908,15 @@ namespace OpenVPNManager
                 return true;
             }
 
-            int spaceIndex = trimmed.IndexOf(".exe", StringComparison.OrdinalIgnoreCase);
-            if (spaceIndex < 0)
+            int splitIndex = trimmed.IndexOf(".exe", StringComparison.OrdinalIgnoreCase);
+            if (splitIndex < 0)
             {
                 return false;
             }
 
-            spaceIndex += 4;
-            executable = trimmed.Substring(0, spaceIndex).Trim();
-            arguments = trimmed.Substring(spaceIndex).Trim();
+            splitIndex += 4;
+            executable = trimmed.Substring(0, splitIndex).Trim();
+            arguments = trimmed.Substring(splitIndex).Trim();
             return true;
         }
 
