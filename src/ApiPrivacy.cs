@@ -23,8 +23,7 @@ namespace OpenVPNManager {
             if (!string.IsNullOrEmpty(secret)) lock (SecretLock) Secrets.Add(secret);
         }
         internal static string Label(string address, string[] candidates = null) {
-            var u = Uri.TryCreate(address, UriKind.Absolute, out var result) ? result : null;
-            int host = u == null ? -1 : Array.FindIndex(Hosts, h => string.Equals(h, u.Host, StringComparison.OrdinalIgnoreCase));
+            int host = !Uri.TryCreate(address, UriKind.Absolute, out var u) ? -1 : Array.FindIndex(Hosts, h => string.Equals(h, u.Host, StringComparison.OrdinalIgnoreCase));
             // A known host wins over the candidate list; the first host gives "API1".
             if (host >= 0) return "API" + (host + 1);
             int index = candidates == null ? -1 : Array.FindIndex(candidates, a => string.Equals(a, address, StringComparison.OrdinalIgnoreCase));
